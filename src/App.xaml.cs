@@ -79,7 +79,7 @@ public partial class App : System.Windows.Application
         }
 
         bool startHidden = e.Args.Any(arg => arg.Equals("--background", StringComparison.OrdinalIgnoreCase));
-        var window = new MainWindow(startHidden, controlCenterInitializationEnabled: false);
+        var window = new MainWindow(startHidden);
         MainWindow = window;
         if (startHidden)
         {

@@ -14,7 +14,7 @@ public partial class SetupDialog : Window
     public PasswordCredential? RecoveryCredential { get; private set; }
     public string SelectedLanguage { get; private set; } = "en";
 
-    public SetupDialog(bool isPasswordChange = false)
+    public SetupDialog(bool changeExisting = false)
     {
         InitializeComponent();
         FlowDirection = LocalizationService.FlowDirection;
@@ -26,7 +26,7 @@ public partial class SetupDialog : Window
         SelectedLanguage = LocalizationService.CurrentLanguage;
         SetupLanguageCombo.SelectedItem = LocalizationService.Languages.First(item => item.Code == SelectedLanguage);
         _changingLanguage = false;
-        if (isPasswordChange) TitleText.Text = LocalizationService.Get("NewPasswordTitle");
+        if (changeExisting) TitleText.Text = LocalizationService.Get("NewPasswordTitle");
     }
 
     public void ApplyPreviewRecoveryStep()

@@ -463,8 +463,8 @@ namespace FreeAppLock.App.Services
                 ValidateCredential(configuration.RecoveryCode, "recovery code");
             ProtectedApplicationPolicyValidator.ValidateCollection(
                 configuration.ProtectedApplications,
-                allowFullPath: false,
-                errorPrefix: "The protected configuration");
+                requireExistingTargets: false,
+                context: "The protected configuration");
         }
 
         private static void ValidateCredential(PasswordCredential credential, string name)
