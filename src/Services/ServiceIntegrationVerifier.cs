@@ -41,12 +41,7 @@ internal static class ServiceIntegrationVerifier
     public static async Task<int> RunAsync(string reportPath)
     {
         if (!IsPermittedReportPath(reportPath)) return 64;
-        Directory.CreateDirectory(QaRoot);
-        string runRoot = Path.Combine(QaRoot, "run-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(runRoot);
-        // Cleanup deletes the run folder only while this marker file is present.
-        string ownerMarker = Path.Combine(runRoot, ".free-app-lock-product-qa");
-        File.WriteAllText(ownerMarker, "owned product QA workspace");
+        string runRoot = CreateOwnedRunFolder();
         var results = new List<object>(); int failures = 0;
         try
         {
@@ -132,20 +127,45 @@ internal static class ServiceIntegrationVerifier
         {
             try
             {
-                string full = Path.GetFullPath(runRoot); string prefix = QaRoot + Path.DirectorySeparatorChar;
-                // Deletes only a folder inside QaRoot that still carries this run's marker.
-                if (full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && File.Exists(ownerMarker)) Directory.Delete(full, true);
+                DeleteOwnedRunFolder(runRoot);
             }
             catch (Exception error) { Check("owned-qa-cleanup", false, error.Message); }
         }
-        var report = new { Product = "Free App Lock", Version = "8.0.0", Harness = "service-integration", Checks = results.Count, Failures = failures, Passed = failures == 0, Utc = DateTimeOffset.UtcNow, Results = results };
+        await WriteReportAsync(reportPath, "service-integration", results, failures).ConfigureAwait(false);
+        return failures == 0 ? 0 : 2;
+        // Every check is recorded, and each failure raises the count that decides the exit code.
+        void Check(string name, bool passed, string detail) { results.Add(new { Name = name, Passed = passed, Detail = detail }); if (!passed) failures++; }
+    }
+
+    /// <summary>
+    /// Creates a new run folder under QaRoot, owned through its marker file.
+    /// </summary>
+    internal static string CreateOwnedRunFolder()
+    {
+        Directory.CreateDirectory(QaRoot);
+        string runRoot = Path.Combine(QaRoot, "run-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(runRoot);
+        // Cleanup deletes the run folder only while this marker file is present.
+        string ownerMarker = Path.Combine(runRoot, ".free-app-lock-product-qa");
+        File.WriteAllText(ownerMarker, "owned product QA workspace");
+        return runRoot;
+    }
+
+    internal static void DeleteOwnedRunFolder(string runRoot)
+    {
+        string ownerMarker = Path.Combine(runRoot, ".free-app-lock-product-qa");
+        string full = Path.GetFullPath(runRoot); string prefix = QaRoot + Path.DirectorySeparatorChar;
+        // Deletes only a folder inside QaRoot that still carries this run's marker.
+        if (full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && File.Exists(ownerMarker)) Directory.Delete(full, true);
+    }
+
+    internal static async Task WriteReportAsync(string reportPath, string harness, List<object> results, int failures)
+    {
+        var report = new { Product = "Free App Lock", Version = "8.0.0", Harness = harness, Checks = results.Count, Failures = failures, Passed = failures == 0, Utc = DateTimeOffset.UtcNow, Results = results };
         // The report is written to a staging file and then moved, so the report path only appears
         // once it is complete. The move throws if the report path was created meanwhile.
         string staging = reportPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         await File.WriteAllTextAsync(staging, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }), System.Text.Encoding.UTF8).ConfigureAwait(false);
         File.Move(staging, reportPath);
-        return failures == 0 ? 0 : 2;
-        // Every check is recorded, and each failure raises the count that decides the exit code.
-        void Check(string name, bool passed, string detail) { results.Add(new { Name = name, Passed = passed, Detail = detail }); if (!passed) failures++; }
     }
 }
