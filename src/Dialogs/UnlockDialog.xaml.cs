@@ -58,6 +58,8 @@ public partial class UnlockDialog : Window
             // Runs off the UI thread so the dialog stays responsive while the hash is computed.
             var valid = await Task.Run(() => _authentication.Verify(secret));
             PasswordInput.Clear();
+            // The dialog may have been cancelled while the secret was checked.
+            if (!IsVisible) return;
             if (!valid)
             {
                 ErrorText.Text = _authentication.RetryAfter > TimeSpan.Zero

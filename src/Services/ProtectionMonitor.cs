@@ -13,8 +13,11 @@ public sealed class ProtectionMonitor(Func<AppConfiguration> configurationProvid
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
     private readonly Func<DateTime> _localClock = localClock ?? (() => DateTime.Now);
     private readonly object _sync = new();
-    // Every process id seen since Start; each is judged once, when first seen.
+    // Every process id judged since Start; each is judged once.
     private readonly HashSet<int> _seen = [];
+    // Ids whose executable could not be read yet, with the number of polls that tried.
+    private readonly Dictionary<int, int> _unreadable = [];
+    private const int UnreadablePolls = 8;
     private CancellationTokenSource? _stop;
     private Thread? _thread;
 
@@ -32,6 +35,7 @@ public sealed class ProtectionMonitor(Func<AppConfiguration> configurationProvid
         {
             if (_thread is not null) return;
             _seen.Clear();
+            _unreadable.Clear();
             try
             {
                 foreach (var process in Process.GetProcesses())
@@ -113,13 +117,32 @@ public sealed class ProtectionMonitor(Func<AppConfiguration> configurationProvid
         try
         {
             // A process id that has gone is forgotten, so a reused id is judged again.
-            _seen.IntersectWith(processes.Select(process => process.Id));
+            var live = processes.Select(process => process.Id).ToHashSet();
+            _seen.IntersectWith(live);
+            foreach (var gone in _unreadable.Keys.Where(id => !live.Contains(id)).ToArray()) _unreadable.Remove(gone);
             var configuration = configurationProvider();
             foreach (var process in processes)
             {
                 if (token.IsCancellationRequested) return;
-                if (!_seen.Add(process.Id) || !configuration.ProtectionEnabled) continue;
-                Judge(process, configuration);
+                if (_seen.Contains(process.Id)) continue;
+                if (!configuration.ProtectionEnabled)
+                {
+                    _seen.Add(process.Id);
+                }
+                else if (TryReadPath(process, out var path))
+                {
+                    _seen.Add(process.Id);
+                    _unreadable.Remove(process.Id);
+                    Judge(process, path, configuration);
+                }
+                // A process caught while it is still starting may not show its modules yet, so it
+                // is tried again for a few polls; one that stays unreadable belongs to another
+                // account and is left alone.
+                else if ((_unreadable[process.Id] = _unreadable.GetValueOrDefault(process.Id) + 1) >= UnreadablePolls)
+                {
+                    _seen.Add(process.Id);
+                    _unreadable.Remove(process.Id);
+                }
             }
         }
         finally
@@ -128,18 +151,22 @@ public sealed class ProtectionMonitor(Func<AppConfiguration> configurationProvid
         }
     }
 
-    private void Judge(Process process, AppConfiguration configuration)
+    private static bool TryReadPath(Process process, out string path)
     {
-        string path;
         try
         {
             path = process.MainModule?.FileName ?? string.Empty;
+            return true;
         }
         catch (Exception)
         {
-            // The process has exited, or belongs to another account and cannot be read.
-            return;
+            path = string.Empty;
+            return false;
         }
+    }
+
+    private void Judge(Process process, string path, AppConfiguration configuration)
+    {
         var now = _localClock();
         var application = configuration.ProtectedApplications.FirstOrDefault(item =>
             item.IsEnabled && string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase) && IsScheduledNow(item, now));
