@@ -38,6 +38,9 @@ public sealed class SettingsTests : IDisposable
         Assert.True(authentication.Verify(Password));
         Assert.True(authentication.Verify(recoveryCode.Replace("-", string.Empty).ToLowerInvariant()));
         Assert.False(authentication.Verify("Correct horse battery!"));
+        // Recovery accepts the recovery code only, never the master password.
+        Assert.False(authentication.VerifyRecoveryCode(Password));
+        Assert.True(authentication.VerifyRecoveryCode(recoveryCode.ToLowerInvariant()));
     }
 
     [Fact]
