@@ -33,7 +33,8 @@ internal static class CoreP1IntegrationVerifier
                 MasterPassword = PasswordService.Create(phrase, 20_000),
                 RecoveryCode = PasswordService.Create(recoveryCode, 20_000)
             };
-            new ConfigurationService(statePath).Save(configuration);
+            var configurationService = new ConfigurationService(statePath);
+            configurationService.Save(configuration);
             // A fresh service reads the file back, as the next start of the program would.
             var loaded = new ConfigurationService(statePath).LoadDetailed();
             Check("setup-saved-and-loaded", loaded.Status == ConfigurationLoadStatus.Loaded &&
@@ -75,7 +76,6 @@ internal static class CoreP1IntegrationVerifier
                 imported[0].ScheduleDaysMask == application.ScheduleDaysMask, $"imported={imported.Count}");
 
             // A second save leaves the first copy as the backup; then the primary is damaged.
-            var configurationService = new ConfigurationService(statePath);
             configurationService.Save(loaded.Configuration);
             File.WriteAllBytes(statePath, System.Text.Encoding.UTF8.GetBytes("damaged-primary"));
             var recovered = configurationService.LoadDetailed();

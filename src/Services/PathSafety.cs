@@ -45,13 +45,12 @@ public static class PathSafety
                 error = "NotExecutable";
                 return false;
             }
-            var file = new FileInfo(full);
-            if (file.LinkTarget is not null || file.Exists && file.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            if (StoragePathSafety.IsLinkOrReparsePoint(full))
             {
                 error = "Link";
                 return false;
             }
-            if (!file.Exists)
+            if (!File.Exists(full))
             {
                 error = "Missing";
                 return false;

@@ -14,6 +14,8 @@ internal static class ServiceIntegrationVerifier
     /// <summary>
     /// All QA runs and reports live under this one folder in the user's temp directory.
     /// </summary>
+    private const string OwnerMarkerName = ".free-app-lock-product-qa";
+
     private static string QaRoot => Path.GetFullPath(Path.Combine(Path.GetTempPath(), "FreeAppLock.ProductQA"));
 
     /// <summary>
@@ -146,14 +148,14 @@ internal static class ServiceIntegrationVerifier
         string runRoot = Path.Combine(QaRoot, "run-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(runRoot);
         // Cleanup deletes the run folder only while this marker file is present.
-        string ownerMarker = Path.Combine(runRoot, ".free-app-lock-product-qa");
+        string ownerMarker = Path.Combine(runRoot, OwnerMarkerName);
         File.WriteAllText(ownerMarker, "owned product QA workspace");
         return runRoot;
     }
 
     internal static void DeleteOwnedRunFolder(string runRoot)
     {
-        string ownerMarker = Path.Combine(runRoot, ".free-app-lock-product-qa");
+        string ownerMarker = Path.Combine(runRoot, OwnerMarkerName);
         string full = Path.GetFullPath(runRoot); string prefix = QaRoot + Path.DirectorySeparatorChar;
         // Deletes only a folder inside QaRoot that still carries this run's marker.
         if (full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && File.Exists(ownerMarker)) Directory.Delete(full, true);

@@ -96,9 +96,18 @@ public static class StoragePathSafety
 
     private static void RejectLink(string path)
     {
-        var info = new FileInfo(path);
-        if (info.LinkTarget is not null || (info.Exists || Directory.Exists(path)) && info.Attributes.HasFlag(FileAttributes.ReparsePoint))
+        if (IsLinkOrReparsePoint(path))
             throw new InvalidDataException(Path.GetFileName(path) + " is a link or reparse point.");
+    }
+
+    /// <summary>
+    /// True for a symbolic link (dangling or not) and for an existing file or directory that is a
+    /// reparse point.
+    /// </summary>
+    internal static bool IsLinkOrReparsePoint(string path)
+    {
+        var info = new FileInfo(path);
+        return info.LinkTarget is not null || (info.Exists || Directory.Exists(path)) && info.Attributes.HasFlag(FileAttributes.ReparsePoint);
     }
 
     private static string TrimmedFullPath(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
