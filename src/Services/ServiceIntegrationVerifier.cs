@@ -11,11 +11,11 @@ namespace FreeAppLock.App.Services;
 
 internal static class ServiceIntegrationVerifier
 {
+    private const string OwnerMarkerName = ".free-app-lock-product-qa";
+
     /// <summary>
     /// All QA runs and reports live under this one folder in the user's temp directory.
     /// </summary>
-    private const string OwnerMarkerName = ".free-app-lock-product-qa";
-
     private static string QaRoot => Path.GetFullPath(Path.Combine(Path.GetTempPath(), "FreeAppLock.ProductQA"));
 
     /// <summary>
