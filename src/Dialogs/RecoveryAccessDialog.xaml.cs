@@ -25,14 +25,20 @@ public partial class RecoveryAccessDialog : Window
         Loaded += (_, _) => RecoveryInput.Focus();
     }
 
+    /// <summary>
+    /// The lockout message, shared with UnlockDialog. The seconds are rounded up, so 0.2 s left
+    /// shows as 1.
+    /// </summary>
+    internal static string TryAgainInText(TimeSpan retryAfter) =>
+        string.Format(System.Globalization.CultureInfo.CurrentCulture, LocalizationService.Get("TryAgainIn"), Math.Ceiling(retryAfter.TotalSeconds));
+
     private async void ResetPassword_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
         // Checked before any input validation, so nothing is verified while a lockout is running.
-        // The seconds are rounded up, so 0.2 s left shows as 1.
         if (_authentication.RetryAfter > TimeSpan.Zero)
         {
-            ErrorText.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, LocalizationService.Get("TryAgainIn"), Math.Ceiling(_authentication.RetryAfter.TotalSeconds));
+            ErrorText.Text = TryAgainInText(_authentication.RetryAfter);
             return;
         }
 
@@ -63,7 +69,7 @@ public partial class RecoveryAccessDialog : Window
             if (!valid)
             {
                 ErrorText.Text = _authentication.RetryAfter > TimeSpan.Zero
-                    ? string.Format(System.Globalization.CultureInfo.CurrentCulture, LocalizationService.Get("TryAgainIn"), Math.Ceiling(_authentication.RetryAfter.TotalSeconds))
+                    ? TryAgainInText(_authentication.RetryAfter)
                     : LocalizationService.Get("InvalidRecoveryCode");
                 return;
             }

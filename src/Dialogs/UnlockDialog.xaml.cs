@@ -43,10 +43,10 @@ public partial class UnlockDialog : Window
     private async void Unlock_Click(object sender, RoutedEventArgs e)
     {
         ErrorText.Text = string.Empty;
-        // Nothing is verified while a lockout is running; the seconds are rounded up.
+        // Nothing is verified while a lockout is running.
         if (_authentication.RetryAfter > TimeSpan.Zero)
         {
-            ErrorText.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, LocalizationService.Get("TryAgainIn"), Math.Ceiling(_authentication.RetryAfter.TotalSeconds));
+            ErrorText.Text = RecoveryAccessDialog.TryAgainInText(_authentication.RetryAfter);
             return;
         }
 
@@ -63,7 +63,7 @@ public partial class UnlockDialog : Window
             if (!valid)
             {
                 ErrorText.Text = _authentication.RetryAfter > TimeSpan.Zero
-                    ? string.Format(System.Globalization.CultureInfo.CurrentCulture, LocalizationService.Get("TryAgainIn"), Math.Ceiling(_authentication.RetryAfter.TotalSeconds))
+                    ? RecoveryAccessDialog.TryAgainInText(_authentication.RetryAfter)
                     : LocalizationService.Get("IncorrectPassword");
                 return;
             }
