@@ -689,6 +689,10 @@ public partial class MainWindow : Window
         var setup = new SetupDialog(changeExisting: false) { Owner = this };
         if (setup.ShowDialog() != true)
         {
+            // The tray icon exists by now: disposing it removes it from the notification area.
+            _monitor.Dispose();
+            _trayIcon?.Dispose();
+            _trayIcon = null;
             _allowClose = true;
             Application.Current.Shutdown();
             return;
