@@ -10,5 +10,3 @@ public sealed class BlockedAttemptEventArgs(string path, string name, int proces
     public int ProcessId { get; } = processId;
     public bool Terminated { get; } = terminated;
 }
-
-public sealed record LanguageOption(string Code, string NativeName);

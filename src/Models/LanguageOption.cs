@@ -1,0 +1,3 @@
+namespace FreeAppLock.App.Models;
+
+public sealed record LanguageOption(string Code, string NativeName);
