@@ -15,8 +15,8 @@ public partial class App : System.Windows.Application
         {
             // Exit code 64 covers both a wrong argument count and a report path the verifier does
             // not permit; the verifier only runs when exactly one path follows the flag.
-            int verificationExitCode = e.Args.Length == 2 && CoreP1IntegrationVerifier.IsPermittedReportPath(e.Args[1])
-                ? CoreP1IntegrationVerifier.RunAsync(e.Args[1]).GetAwaiter().GetResult()
+            int verificationExitCode = e.Args.Length == 2 && CoreIntegrationVerifier.IsPermittedReportPath(e.Args[1])
+                ? CoreIntegrationVerifier.RunAsync(e.Args[1]).GetAwaiter().GetResult()
                 : 64;
             Shutdown(verificationExitCode);
             return;

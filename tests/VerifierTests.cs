@@ -13,7 +13,7 @@ public sealed class VerifierTests
         var report = Path.Combine(QaRoot, "core-" + Guid.NewGuid().ToString("N") + ".json");
         try
         {
-            Assert.Equal(0, await CoreP1IntegrationVerifier.RunAsync(report));
+            Assert.Equal(0, await CoreIntegrationVerifier.RunAsync(report));
 
             using var document = JsonDocument.Parse(File.ReadAllText(report));
             var results = document.RootElement.GetProperty("Results").EnumerateArray().ToArray();
@@ -37,9 +37,9 @@ public sealed class VerifierTests
         File.WriteAllText(existing, "keep");
         try
         {
-            Assert.Equal(64, await CoreP1IntegrationVerifier.RunAsync(outside));
-            Assert.Equal(64, await CoreP1IntegrationVerifier.RunAsync(existing));
-            Assert.Equal(64, await CoreP1IntegrationVerifier.RunAsync(Path.Combine(QaRoot, "report.txt")));
+            Assert.Equal(64, await CoreIntegrationVerifier.RunAsync(outside));
+            Assert.Equal(64, await CoreIntegrationVerifier.RunAsync(existing));
+            Assert.Equal(64, await CoreIntegrationVerifier.RunAsync(Path.Combine(QaRoot, "report.txt")));
 
             Assert.False(File.Exists(outside));
             Assert.Equal("keep", File.ReadAllText(existing));

@@ -11,7 +11,7 @@ namespace FreeAppLock.App.Services;
 /// policy transfer and backup recovery, in an owned run folder under the same QA root and with the
 /// same report rules as ServiceIntegrationVerifier.
 /// </summary>
-internal static class CoreP1IntegrationVerifier
+internal static class CoreIntegrationVerifier
 {
     public static bool IsPermittedReportPath(string candidate) => ServiceIntegrationVerifier.IsPermittedReportPath(candidate);
 
@@ -51,7 +51,7 @@ internal static class CoreP1IntegrationVerifier
                 $"retryAfter={guarded.RetryAfter.TotalSeconds:0.0}s");
 
             // A copy of this program gives the policy checks an executable at a new, unique path.
-            string target = Path.Combine(runRoot, "FreeAppLock-Core-P1.exe");
+            string target = Path.Combine(runRoot, "FreeAppLock-Core.exe");
             File.Copy(Environment.ProcessPath!, target);
             var tokens = new AllowTokenService();
             tokens.Grant(target, UnlockDuration.Once);
