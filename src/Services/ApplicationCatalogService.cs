@@ -72,5 +72,5 @@ public static class ApplicationCatalogService
     /// <summary>
     /// Returns the first non-blank value, trimmed, or an empty string when every value is blank.
     /// </summary>
-    private static string First(params string[] values) => values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim() ?? string.Empty;
+    private static string First(params string?[] values) => values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim() ?? string.Empty;
 }

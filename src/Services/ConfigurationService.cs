@@ -453,7 +453,7 @@ namespace FreeAppLock.App.Services
             if (configuration.ProtectedApplications is null || configuration.Activity is null)
                 throw new InvalidDataException("The configuration contains a null collection.");
             // At most 500 items each, on both load and save.
-            if (configuration.ProtectedApplications.Count > 500 ||
+            if (configuration.ProtectedApplications.Count > ProtectedApplicationPolicyValidator.MaximumApplications ||
                 configuration.Activity.Count > 500)
                 throw new InvalidDataException("The configuration exceeds the supported item limit.");
 
