@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     private WinForms.NotifyIcon? _trayIcon;
     private AppConfiguration _configuration;
     private bool _initialized;
-    private bool _changingLanguage;
+    private bool _updatingControls;
     private bool _allowClose;
     private bool _unlockPromptOpen;
     private bool _configurationDegraded;
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
     {
         // This flag suppresses Language_Changed and Startup_Changed while the controls are set
         // from code, so the handlers do not save or ask for the password.
-        _changingLanguage = true;
+        _updatingControls = true;
         TopLanguageCombo.ItemsSource = LocalizationService.Languages;
         SettingsLanguageCombo.ItemsSource = LocalizationService.Languages;
         // First throws if the stored language code is not in LocalizationService.Languages.
@@ -233,7 +233,7 @@ public partial class MainWindow : Window
         TopLanguageCombo.SelectedItem = language;
         SettingsLanguageCombo.SelectedItem = language;
         StartupCheckBox.IsChecked = _configuration.StartWithWindows;
-        _changingLanguage = false;
+        _updatingControls = false;
     }
 
     private void RefreshStatus()
@@ -803,7 +803,7 @@ public partial class MainWindow : Window
 
     private void Language_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (_changingLanguage || sender is not ComboBox { SelectedItem: LanguageOption language } || language.Code == _configuration.Language)
+        if (_updatingControls || sender is not ComboBox { SelectedItem: LanguageOption language } || language.Code == _configuration.Language)
         {
             return;
         }
@@ -820,7 +820,7 @@ public partial class MainWindow : Window
 
     private void Startup_Changed(object sender, RoutedEventArgs e)
     {
-        if (_changingLanguage || !_initialized || _previewMode)
+        if (_updatingControls || !_initialized || _previewMode)
         {
             return;
         }
@@ -829,9 +829,9 @@ public partial class MainWindow : Window
         // put back without raising this handler again.
         if (!VerifyManagementAction())
         {
-            _changingLanguage = true;
+            _updatingControls = true;
             StartupCheckBox.IsChecked = _configuration.StartWithWindows;
-            _changingLanguage = false;
+            _updatingControls = false;
             return;
         }
         try
@@ -852,9 +852,9 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message, LocalizationService.Get("StartupFailed"), MessageBoxButton.OK, MessageBoxImage.Error);
-            _changingLanguage = true;
+            _updatingControls = true;
             StartupCheckBox.IsChecked = _configuration.StartWithWindows;
-            _changingLanguage = false;
+            _updatingControls = false;
         }
     }
 
